@@ -29,6 +29,20 @@ namespace pridarex
         int line;
         
        
+        /// <summary>
+        /// Starts TAPI, lists its addresses and routes its call notification, call state and call
+        /// hub events to callNotificationObj.
+        /// </summary>
+        public void initializetapi3()
+        {
+            tapiObject = new TAPIClass();
+            tapiObject.Initialize();
+            addressList.AddRange(tapiObject.Addresses);
+            lines = (uint)addressList.Count;
+            callNotificationObj = new callnotification();
+            tapiObject.ITTAPIEventNotification_Event += new ITTAPIEventNotification_EventEventHandler(callNotificationObj.Event);
+            tapiObject.EventFilter = (int)(TAPI_EVENT.TE_CALLNOTIFICATION | TAPI_EVENT.TE_CALLSTATE | TAPI_EVENT.TE_CALLHUB);
+        }
 
         public void status(string str)
         {
@@ -197,11 +211,8 @@ namespace pridarex
                 // This is reallocated on every call, so only tokens from this registration are
                 // held. A lineNumber outside addressList throws and yields 1.
                 registertoken = new int[addressList.Count];
-                registertoken[lineNumber] = tapiObject.RegisterCallNotifications(addressList[lineNumber], true, true, 8, 2);
-                // The second registration overwrites the first token, so registertoken keeps only
-                // this one.
                 registertoken[lineNumber] = tapiObject.RegisterCallNotifications(addressList[lineNumber], true, true, 8, 1);
-                // Set only after both registrations succeed, so a failure leaves the previous line
+                // Set only after the registration succeeds, so a failure leaves the previous line
                 // selected.
                 line = lineNumber;
                 return 0;

@@ -9,7 +9,7 @@ namespace pridarex
     public class UnmanagedExportsList
     {
         public static TapiControl Instance;
-        static void initializetapi3()
+        public static void initializetapi3()
         {
             UnmanagedExportsList.Instance = new TapiControl();
             Instance.initializetapi3();
