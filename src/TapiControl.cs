@@ -18,8 +18,8 @@ namespace pridarex
         public callnotification callNotificationObj;
         private uint lines;
         /// <summary>
-        /// registerOnLine replaces this with an array sized to the address count, so this size only
-        /// matters before the first registration.
+        /// registerOnLine resizes this to the address count, keeping the tokens already held, so
+        /// this size only matters before the first registration.
         /// </summary>
         private int[] registertoken = new int[1000];
         /// <summary>
@@ -208,9 +208,9 @@ namespace pridarex
         {
             try
             {
-                // This is reallocated on every call, so only tokens from this registration are
-                // held. A lineNumber outside addressList throws and yields 1.
-                registertoken = new int[addressList.Count];
+                // Resizing keeps the tokens of lines registered before, so each can be
+                // unregistered. A lineNumber outside addressList throws and yields 1.
+                Array.Resize(ref registertoken, addressList.Count);
                 registertoken[lineNumber] = tapiObject.RegisterCallNotifications(addressList[lineNumber], true, true, 8, 1);
                 // Set only after the registration succeeds, so a failure leaves the previous line
                 // selected.
@@ -224,13 +224,13 @@ namespace pridarex
             }
         }
         /// <summary>
-        /// Unregisters the stored token of the line last registered.
+        /// Unregisters the stored token of lineNumber.
         /// </summary>
         public int unregisterOnLine(int lineNumber)
         {
             try
             {
-                tapiObject.UnregisterNotifications(registertoken[line]);
+                tapiObject.UnregisterNotifications(registertoken[lineNumber]);
                 return 0;
             }
             catch(Exception er)
