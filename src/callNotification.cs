@@ -51,8 +51,6 @@ namespace pridarex
                     {
                         case TAPI3Lib.CALL_STATE.CS_OFFERING:
                             // Incoming call.
-                            call = callStateEvent.Call;
-
                             try
                             {
                                 // This and the CS_INPROGRESS case both write callerid, so after an
@@ -69,8 +67,6 @@ namespace pridarex
 
                         case TAPI3Lib.CALL_STATE.CS_INPROGRESS:
                             // Dial event (called party) only fires if originator is TAPI.
-                            call = callStateEvent.Call;
-
                             try
                             {
                                 callerid = call.get_CallInfoString(CALLINFO_STRING.CIS_CALLEDIDNUMBER);
@@ -84,7 +80,6 @@ namespace pridarex
                             break;
 
                         case TAPI3Lib.CALL_STATE.CS_CONNECTED:
-                            call = callStateEvent.Call;
                             Console.WriteLine("CONNECTED AS: " + call.Privilege.ToString());
                             // Connections with monitor privilege are reported but never replace
                             // currentIa.
@@ -104,7 +99,6 @@ namespace pridarex
                 break;
 
                 case TAPI_EVENT.TE_CALLHUB:
-                    ITCallHubEvent hubEvent = (ITCallHubEvent)eobj;
                     // Hub events carry no call state, so CS_IDLE is passed as a placeholder.
                     RaiseFeedback(te, TAPI3Lib.CALL_STATE.CS_IDLE, "CallHub event occured");
                     break;

@@ -50,9 +50,6 @@ namespace TAPI3Lib
     {
         ITCallInfo Call { get; }
     }
-    public interface ITCallHubEvent
-    {
-    }
 
     public class TAPIClass
     {
@@ -122,7 +119,7 @@ namespace TAPI3Lib
         }
     }
 
-    class CallEvent : ITCallStateEvent, ITCallNotificationEvent, ITCallHubEvent
+    class CallEvent : ITCallStateEvent, ITCallNotificationEvent
     {
         public ITCallInfo Call { get; }
         public CALL_STATE State { get; }
