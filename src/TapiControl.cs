@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TAPI3Lib;
-using pridarex;
 
 
 namespace pridarex
@@ -61,8 +60,7 @@ namespace pridarex
         /// </summary>
         public int makeCall(string phoneNumber,bool isIpCall)
         {
-            ITAddress a = null;
-            a = addressList[line];
+            ITAddress address = addressList[line];
             if (phoneNumber.Length > 0)
             {
                 try
@@ -70,7 +68,7 @@ namespace pridarex
                     // The two branches differ only in the address type passed to CreateCall.
                     if (!isIpCall)
                     {
-                        basicCallControl = a.CreateCall(phoneNumber, 1, 0x8);
+                        basicCallControl = address.CreateCall(phoneNumber, 1, 0x8);
                         // Connect(false) returns without waiting for the call to connect. Progress
                         // arrives later as CS_INPROGRESS and CS_CONNECTED events.
                         basicCallControl.Connect(false);
@@ -79,7 +77,7 @@ namespace pridarex
                     else
                     {
                         status("Step IP CALL");
-                        basicCallControl = a.CreateCall(phoneNumber, 16, 0x8);
+                        basicCallControl = address.CreateCall(phoneNumber, 16, 0x8);
                         basicCallControl.Connect(false);
                         return 0;
                     }
