@@ -129,25 +129,25 @@ namespace pridarex
     }
     public class ProgramStateArgs: EventArgs
     {
-        private TAPI_EVENT szTapiEvent;
-        private CALL_STATE szCallState;
+        private TAPI_EVENT eventType;
+        private CALL_STATE state;
         private string message;
 
-        public ProgramStateArgs(TAPI_EVENT tpiEvent, CALL_STATE callState, string msg)
+        public ProgramStateArgs(TAPI_EVENT tapiEvent, CALL_STATE callState, string msg)
         {
-            szTapiEvent = tpiEvent;
-            szCallState = callState;
+            eventType = tapiEvent;
+            state = callState;
             message = msg;
         }
         public TAPI_EVENT tapiEvent
         {
             get
             {
-                return szTapiEvent;
+                return eventType;
             }
             set
             {
-                szTapiEvent = value;
+                eventType = value;
             }
         }
 
@@ -155,11 +155,11 @@ namespace pridarex
         {
             get
             {
-                return szCallState;
+                return state;
             }
             set
             {
-                szCallState = value;
+                state = value;
             }
         }
         public string stateMessage
